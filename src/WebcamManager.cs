@@ -3,6 +3,7 @@
  * unpacks them again. Feed keeps a wearer's textures and placement, plus the time of the last
  * frame, which decides whether the feed is fresh.
  */
+using System.Collections.Generic;
 using BepInEx;
 using ExitGames.Client.Photon;
 using Photon.Pun;
@@ -22,6 +23,7 @@ namespace WebcamMasks
         public float OffsetX;
         public float OffsetY;
         public float Depth;
+        public bool HideCosmetics;   // hide hats and other head cosmetics while the mask is on
 
         public byte PackShapeByte()
         {
@@ -53,5 +55,27 @@ namespace WebcamMasks
         /// </summary>
         public float LastFrameTime = -100f;
         public bool Fresh { get { return (Time.unscaledTime - LastFrameTime) < 2.5f; } }
+    }
+
+    // Keeps every wearer's feed and the list of face screens.
+    internal class WebcamManager : MonoBehaviour
+    {
+        internal static WebcamManager Instance;
+        internal static readonly List<FaceScreen> Screens = new List<FaceScreen>();
+
+        private readonly Feed local = new Feed();
+        private readonly Dictionary<int, Feed> remote = new Dictionary<int, Feed>();
+
+        private void Awake()
+        {
+            Instance = this;
+        }
+
+        // -1 = the own feed, else that actor's feed, or null before its first frame.
+        internal Feed GetFeed(int actor)
+        {
+            if (actor == -1) return local;
+            return remote.TryGetValue(actor, out var feed) ? feed : null;
+        }
     }
 }
