@@ -57,7 +57,9 @@ namespace WebcamMasks
         public bool Fresh { get { return (Time.unscaledTime - LastFrameTime) < 2.5f; } }
     }
 
-    // Keeps every wearer's feed and the list of face screens.
+    // Keeps every wearer's feed and the list of face screens. Each frame it reads the keys, opens
+    // the webcam, and turns each new webcam frame into the own picture; about once a second it
+    // gives every robot without a face screen one.
     internal class WebcamManager : MonoBehaviour
     {
         internal static WebcamManager Instance;
@@ -66,9 +68,20 @@ namespace WebcamMasks
         private readonly Feed local = new Feed();
         private readonly Dictionary<int, Feed> remote = new Dictionary<int, Feed>();
 
+        private WebCamTexture cam;
+        // CameraName as it was when the webcam was last opened; a different value reopens it.
+        private string camName;
+        private bool noDeviceLogged;
+        private float nextScan;
+
         private void Awake()
         {
             Instance = this;
+        }
+
+        private void OnDestroy()
+        {
+            StopCam();
         }
 
         // -1 = the own feed, else that actor's feed, or null before its first frame.
@@ -76,6 +89,140 @@ namespace WebcamMasks
         {
             if (actor == -1) return local;
             return remote.TryGetValue(actor, out var feed) ? feed : null;
+        }
+
+        private void Update()
+        {
+            if (Input.GetKeyDown(Plugin.WearKey.Value))
+            {
+                Plugin.ReloadIfChangedOutside();
+                Plugin.Wearing.Value = !Plugin.Wearing.Value;
+                Plugin.SaveConfig();
+                Plugin.Log.LogInfo(Plugin.Wearing.Value ? "Webcam mask on." : "Webcam mask off.");
+            }
+
+            // New robots (the menu robot too) get their screen within a second.
+            bool scan = Time.unscaledTime >= nextScan;
+            if (scan)
+            {
+                nextScan = Time.unscaledTime + 1f;
+                foreach (var v in FindObjectsOfType<PlayerAvatarVisuals>())
+                    if (!v.GetComponent<FaceScreen>()) v.gameObject.AddComponent<FaceScreen>().Init(v);
+            }
+
+            // With no device found, opening is tried again once a second.
+            if (!Plugin.WebcamEnabled.Value) StopCam();
+            else if (cam != null ? camName != Plugin.CameraName.Value : scan) OpenCam();
+
+            local.Placement = new Placement
+            {
+                Shape = Plugin.Shape.Value,
+                Mode = Plugin.HeadMode.Value,
+                Stretch = Plugin.HeadStretch.Value,
+                Size = Plugin.DisplaySize.Value,
+                OffsetX = Plugin.DisplayOffsetX.Value,
+                OffsetY = Plugin.DisplayOffsetY.Value,
+                Depth = Plugin.DisplayDepth.Value,
+                HideCosmetics = Plugin.HideHeadCosmetics.Value,
+            };
+            if (cam == null || !cam.didUpdateThisFrame) return;
+            BuildPicture();
+            // Not wearing: the own feed is not stamped, goes stale and its masks go away.
+            if (Plugin.Wearing.Value && Plugin.WebcamEnabled.Value) local.LastFrameTime = Time.unscaledTime;
+        }
+
+        // Opens the device named CameraName, or the first one when it is empty or not found.
+        private void OpenCam()
+        {
+            StopCam();
+            camName = Plugin.CameraName.Value;
+            var devices = WebCamTexture.devices;
+            if (devices.Length == 0)
+            {
+                if (!noDeviceLogged) Plugin.Log.LogWarning("No webcam found.");
+                noDeviceLogged = true;
+                return;
+            }
+            var name = devices[0].name;
+            foreach (var d in devices)
+                if (d.name == camName) name = d.name;
+            cam = new WebCamTexture(name);
+            cam.Play();
+            Plugin.Log.LogInfo($"Webcam opened: {name}");
+        }
+
+        private void StopCam()
+        {
+            if (cam == null) return;
+            cam.Stop();
+            Destroy(cam);
+            cam = null;
+        }
+
+        // The centred square of the webcam picture, zoomed, panned, turned, mirrored and
+        // brightened into a Resolution x Resolution picture, then cut to the shape.
+        private void BuildPicture()
+        {
+            int w = cam.width, h = cam.height, r = Plugin.Resolution.Value;
+            var src = cam.GetPixels32();
+            float side = Mathf.Min(w, h);
+            float crop = side / Mathf.Max(0.05f, Plugin.Zoom.Value);
+            float cx = w * 0.5f + Plugin.PanX.Value * side, cy = h * 0.5f + Plugin.PanY.Value * side;
+            float angle = Plugin.Rotation.Value * Mathf.Deg2Rad, cos = Mathf.Cos(angle), sin = Mathf.Sin(angle);
+            float bright = Plugin.Brightness.Value;
+            bool mirror = Plugin.Mirror.Value;
+            var px = new Color32[r * r];
+            for (int y = 0; y < r; y++)
+                for (int x = 0; x < r; x++)
+                {
+                    // u and v run from -0.5 to 0.5 across the crop.
+                    float u = (x + 0.5f) / r - 0.5f, v = (y + 0.5f) / r - 0.5f;
+                    if (mirror) u = -u;
+                    int sx = Mathf.Clamp(Mathf.FloorToInt(cx + (u * cos - v * sin) * crop), 0, w - 1);
+                    int sy = Mathf.Clamp(Mathf.FloorToInt(cy + (u * sin + v * cos) * crop), 0, h - 1);
+                    var c = src[sy * w + sx];
+                    px[y * r + x] = new Color32((byte)Mathf.Clamp(c.r * bright, 0f, 255f),
+                        (byte)Mathf.Clamp(c.g * bright, 0f, 255f), (byte)Mathf.Clamp(c.b * bright, 0f, 255f), 255);
+                }
+            ShapeInto(local, px, r, r, Plugin.Shape.Value);
+        }
+
+        // Cuts a picture to the shape into the feed's display texture, with the proportions of
+        // FaceScreen.ComputeClearance: oval 0.8 wide by 0.98 high of the half size, circle 0.98,
+        // the squares 0.93. Outside the shape the picture is transparent.
+        private static void ShapeInto(Feed feed, Color32[] px, int w, int h, int shape)
+        {
+            for (int y = 0; y < h; y++)
+                for (int x = 0; x < w; x++)
+                {
+                    // u and v run from 0 at the middle to 1 at the edge.
+                    float u = Mathf.Abs((x + 0.5f) / w * 2f - 1f), v = Mathf.Abs((y + 0.5f) / h * 2f - 1f);
+                    bool inside;
+                    switch (shape)
+                    {
+                        case 0:
+                            inside = (u / 0.8f) * (u / 0.8f) + (v / 0.98f) * (v / 0.98f) <= 1f;
+                            break;
+                        case 1:
+                            inside = u * u + v * v <= 0.98f * 0.98f;
+                            break;
+                        case 2: // corners rounded with a radius of 0.3
+                            float du = Mathf.Max(0f, u - 0.63f), dv = Mathf.Max(0f, v - 0.63f);
+                            inside = u <= 0.93f && v <= 0.93f && du * du + dv * dv <= 0.09f;
+                            break;
+                        default:
+                            inside = u <= 0.93f && v <= 0.93f;
+                            break;
+                    }
+                    if (!inside) px[y * w + x] = default;
+                }
+            if (!feed.Display || feed.Display.width != w || feed.Display.height != h)
+            {
+                if (feed.Display) Destroy(feed.Display);
+                feed.Display = new Texture2D(w, h);
+            }
+            feed.Display.SetPixels32(px);
+            feed.Display.Apply();
         }
     }
 }
