@@ -127,8 +127,9 @@ namespace WebcamMasks
             };
             if (cam == null || !cam.didUpdateThisFrame) return;
             BuildPicture();
-            // Not wearing: the own feed is not stamped, goes stale and its masks go away.
-            if (Plugin.Wearing.Value && Plugin.WebcamEnabled.Value) local.LastFrameTime = Time.unscaledTime;
+            // Not wearing: the own feed is not stamped, goes stale and its masks go away. With the
+            // webcam off, cam is already stopped above, so no frame gets here.
+            if (Plugin.Wearing.Value) local.LastFrameTime = Time.unscaledTime;
         }
 
         // Opens the device named CameraName, or the first one when it is empty or not found.
