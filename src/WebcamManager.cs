@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using BepInEx;
 using ExitGames.Client.Photon;
 using Photon.Pun;
+using Photon.Realtime;
 using UnityEngine;
 
 namespace WebcamMasks
@@ -58,10 +59,14 @@ namespace WebcamMasks
     }
 
     // Keeps every wearer's feed and the list of face screens. Each frame it reads the keys, opens
-    // the webcam, and turns each new webcam frame into the own picture; about once a second it
-    // gives every robot without a face screen one.
+    // the webcam, and turns each new webcam frame into the own picture, which it sends to the room;
+    // about once a second it gives every robot without a face screen one. Pictures that others
+    // send arrive in OnEvent.
     internal class WebcamManager : MonoBehaviour
     {
+        // The Photon event code of a picture with its placement.
+        private const byte FrameEvent = 177;
+
         internal static WebcamManager Instance;
         internal static readonly List<FaceScreen> Screens = new List<FaceScreen>();
 
@@ -73,14 +78,21 @@ namespace WebcamMasks
         private string camName;
         private bool noDeviceLogged;
         private float nextScan;
+        private float nextSend;
 
         private void Awake()
         {
             Instance = this;
         }
 
+        private void Start()
+        {
+            PhotonNetwork.NetworkingClient.EventReceived += OnEvent;
+        }
+
         private void OnDestroy()
         {
+            PhotonNetwork.NetworkingClient.EventReceived -= OnEvent;
             StopCam();
         }
 
@@ -127,9 +139,34 @@ namespace WebcamMasks
             };
             if (cam == null || !cam.didUpdateThisFrame) return;
             BuildPicture();
-            // Not wearing: the own feed is not stamped, goes stale and its masks go away. With the
-            // webcam off, cam is already stopped above, so no frame gets here.
-            if (Plugin.Wearing.Value) local.LastFrameTime = Time.unscaledTime;
+            // Not wearing: the own feed is not stamped, goes stale and its masks go away, and
+            // nothing is sent. With the webcam off, cam is already stopped above, so no frame gets
+            // here.
+            if (!Plugin.Wearing.Value) return;
+            local.LastFrameTime = Time.unscaledTime;
+            if (!SemiFunc.IsMultiplayer() || !PhotonNetwork.InRoom || Time.unscaledTime < nextSend) return;
+            nextSend = Time.unscaledTime + 1f / Plugin.SendFps.Value;
+            var p = local.Placement;
+            PhotonNetwork.RaiseEvent(FrameEvent,
+                new object[] { local.Display.EncodeToJPG(Plugin.JpegQuality.Value), p.PackShapeByte(), p.Size, p.OffsetX, p.OffsetY, p.Depth, p.HideCosmetics },
+                new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendUnreliable);
+        }
+
+        // Another player's picture: decoded, cut to its shape and stamped in that actor's feed.
+        private void OnEvent(EventData e)
+        {
+            if (e.Code != FrameEvent || !(e.CustomData is object[] d) || d.Length != 7 || !(d[0] is byte[] jpg) ||
+                !(d[1] is byte shape) || !(d[2] is float size) || !(d[3] is float offsetX) || !(d[4] is float offsetY) ||
+                !(d[5] is float depth) || !(d[6] is bool hide))
+                return;
+            if (!remote.TryGetValue(e.Sender, out var feed)) remote[e.Sender] = feed = new Feed();
+            if (!feed.Decode) feed.Decode = new Texture2D(2, 2);
+            if (!feed.Decode.LoadImage(jpg)) return;
+            var p = new Placement { Size = size, OffsetX = offsetX, OffsetY = offsetY, Depth = depth, HideCosmetics = hide };
+            p.UnpackShapeByte(shape);
+            ShapeInto(feed, feed.Decode.GetPixels32(), feed.Decode.width, feed.Decode.height, p.Shape);
+            feed.Placement = p;
+            feed.LastFrameTime = Time.unscaledTime;
         }
 
         // Opens the device named CameraName, or the first one when it is empty or not found.
