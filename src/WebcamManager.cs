@@ -5,6 +5,7 @@
  */
 using System.Collections.Generic;
 using BepInEx;
+using BepInEx.Configuration;
 using ExitGames.Client.Photon;
 using Photon.Pun;
 using Photon.Realtime;
@@ -79,6 +80,8 @@ namespace WebcamMasks
         private bool noDeviceLogged;
         private float nextScan;
         private float nextSend;
+        private bool showWindow;
+        private Rect windowRect = new Rect(20, 20, 320, 640);
 
         private void Awake()
         {
@@ -111,6 +114,16 @@ namespace WebcamMasks
                 Plugin.Wearing.Value = !Plugin.Wearing.Value;
                 Plugin.SaveConfig();
                 Plugin.Log.LogInfo(Plugin.Wearing.Value ? "Webcam mask on." : "Webcam mask off.");
+            }
+
+            if (Input.GetKeyDown(Plugin.SetupKey.Value))
+            {
+                showWindow = !showWindow;
+                if (showWindow)
+                {
+                    Plugin.ReloadIfChangedOutside();
+                    foreach (var screen in Screens) Plugin.Log.LogInfo(screen.Describe());
+                }
             }
 
             // New robots (the menu robot too) get their screen within a second.
@@ -167,6 +180,49 @@ namespace WebcamMasks
             ShapeInto(feed, feed.Decode.GetPixels32(), feed.Decode.width, feed.Decode.height, p.Shape);
             feed.Placement = p;
             feed.LastFrameTime = Time.unscaledTime;
+        }
+
+        private void OnGUI()
+        {
+            if (showWindow) windowRect = GUILayout.Window(177, windowRect, DrawWindow, "Face setup");
+        }
+
+        // The face setup window. Every change takes effect in the next frame; only Save writes the file.
+        private void DrawWindow(int id)
+        {
+            GUILayout.Label("Webcam");
+            foreach (var d in WebCamTexture.devices)
+                if (GUILayout.Button(d.name)) Plugin.CameraName.Value = d.name;
+            Plugin.WebcamEnabled.Value = GUILayout.Toggle(Plugin.WebcamEnabled.Value, "Webcam on");
+            Plugin.Wearing.Value = GUILayout.Toggle(Plugin.Wearing.Value, "Wear the mask");
+            Plugin.HideHeadCosmetics.Value = GUILayout.Toggle(Plugin.HideHeadCosmetics.Value, "Hide head cosmetics");
+            GUILayout.Label("Head mode");
+            Plugin.HeadMode.Value = GUILayout.Toolbar(Plugin.HeadMode.Value, new[] { "Flat", "Screen head", "Head texture" });
+            if (Plugin.HeadMode.Value == 1) Slider("Head stretch", Plugin.HeadStretch, 1f, 2.5f);
+            Plugin.AutoFrame.Value = GUILayout.Toggle(Plugin.AutoFrame.Value, "Auto-frame");
+            Slider("Auto tightness", Plugin.AutoTightness, 0.5f, 3f);
+            Slider("Auto height", Plugin.AutoHeight, -0.5f, 0.5f);
+            Slider("Zoom", Plugin.Zoom, 1f, 4f);
+            Slider("Pan X", Plugin.PanX, -1f, 1f);
+            Slider("Pan Y", Plugin.PanY, -1f, 1f);
+            Slider("Rotation", Plugin.Rotation, -180f, 180f);
+            Plugin.Mirror.Value = GUILayout.Toggle(Plugin.Mirror.Value, "Mirror");
+            Slider("Brightness", Plugin.Brightness, 0f, 2f);
+            GUILayout.Label("Shape");
+            Plugin.Shape.Value = GUILayout.Toolbar(Plugin.Shape.Value, new[] { "Oval", "Circle", "Rounded square", "Square" });
+            Slider("Size", Plugin.DisplaySize, 0.2f, 3f);
+            Slider("Offset X", Plugin.DisplayOffsetX, -1f, 1f);
+            Slider("Offset Y", Plugin.DisplayOffsetY, -1f, 1f);
+            Slider("Depth", Plugin.DisplayDepth, -1f, 1f);
+            GUILayout.Box(local.Display);
+            if (GUILayout.Button("Save")) Plugin.SaveConfig();
+            GUI.DragWindow();
+        }
+
+        private static void Slider(string label, ConfigEntry<float> entry, float min, float max)
+        {
+            GUILayout.Label(label);
+            entry.Value = GUILayout.HorizontalSlider(entry.Value, min, max);
         }
 
         // Opens the device named CameraName, or the first one when it is empty or not found.
