@@ -80,6 +80,8 @@ namespace WebcamMasks
         private bool noDeviceLogged;
         private float nextScan;
         private float nextSend;
+        // Auto-frame: the eased face centre and size in webcam pixels; 0 = not yet found.
+        private float autoX, autoY, autoSize;
         private bool showWindow;
         private Rect windowRect = new Rect(20, 20, 320, 640);
 
@@ -262,6 +264,13 @@ namespace WebcamMasks
             float side = Mathf.Min(w, h);
             float crop = side / Mathf.Max(0.05f, Plugin.Zoom.Value);
             float cx = w * 0.5f + Plugin.PanX.Value * side, cy = h * 0.5f + Plugin.PanY.Value * side;
+            if (Plugin.AutoFrame.Value)
+            {
+                FindFace(src, w, h);
+                crop = autoSize / Mathf.Max(0.05f, Plugin.AutoTightness.Value);
+                cx = autoX;
+                cy = autoY - Plugin.AutoHeight.Value * crop;
+            }
             float angle = Plugin.Rotation.Value * Mathf.Deg2Rad, cos = Mathf.Cos(angle), sin = Mathf.Sin(angle);
             float bright = Plugin.Brightness.Value;
             bool mirror = Plugin.Mirror.Value;
@@ -279,6 +288,38 @@ namespace WebcamMasks
                         (byte)Mathf.Clamp(c.g * bright, 0f, 255f), (byte)Mathf.Clamp(c.b * bright, 0f, 255f), 255);
                 }
             ShapeInto(local, px, r, r, Plugin.Shape.Value);
+        }
+
+        // The skin-coloured pixels of a reduced grid of the webcam picture give the face's centre
+        // and size (four standard deviations, the width of an even disc); the crop eases three
+        // tenths of the way there each frame. With fewer than 8 skin pixels it stays where it was.
+        private void FindFace(Color32[] src, int w, int h)
+        {
+            if (autoSize <= 0f)
+            {
+                autoX = w * 0.5f;
+                autoY = h * 0.5f;
+                autoSize = Mathf.Min(w, h);
+            }
+            int step = Mathf.Max(1, Mathf.Max(w, h) / 64), n = 0;
+            double sx = 0, sy = 0, sxx = 0, syy = 0;
+            for (int y = 0; y < h; y += step)
+                for (int x = 0; x < w; x += step)
+                {
+                    var c = src[y * w + x];
+                    if (c.r <= 95 || c.g <= 40 || c.b <= 20 || c.r <= c.g || c.r <= c.b || c.r - c.g <= 15 ||
+                        c.r - Mathf.Min(c.g, c.b) <= 15)
+                        continue;
+                    n++;
+                    sx += x; sy += y;
+                    sxx += (double)x * x; syy += (double)y * y;
+                }
+            if (n < 8) return;
+            double mx = sx / n, my = sy / n;
+            float size = 4f * (float)System.Math.Sqrt(System.Math.Max(sxx / n - mx * mx, syy / n - my * my));
+            autoX = Mathf.Lerp(autoX, (float)mx, 0.3f);
+            autoY = Mathf.Lerp(autoY, (float)my, 0.3f);
+            autoSize = Mathf.Lerp(autoSize, Mathf.Max(size, step), 0.3f);
         }
 
         // Cuts a picture to the shape into the feed's display texture, with the proportions of
