@@ -152,11 +152,11 @@ namespace WebcamMasks
                 Depth = Plugin.DisplayDepth.Value,
                 HideCosmetics = Plugin.HideHeadCosmetics.Value,
             };
-            if (cam == null || !cam.didUpdateThisFrame) return;
-            BuildPicture();
             // Not wearing: the own feed is not stamped, goes stale and its masks go away, and
-            // nothing is sent. With the webcam off, cam is already stopped above, so no frame gets
-            // here.
+            // nothing is sent; the picture is built only for the setup window's preview. With the
+            // webcam off, cam is already stopped above, so no frame gets here.
+            if (cam == null || !cam.didUpdateThisFrame || (!Plugin.Wearing.Value && !showWindow)) return;
+            BuildPicture();
             if (!Plugin.Wearing.Value) return;
             local.LastFrameTime = Time.unscaledTime;
             if (!SemiFunc.IsMultiplayer() || !PhotonNetwork.InRoom || Time.unscaledTime < nextSend) return;
