@@ -9,21 +9,19 @@ namespace WebcamMasks.Tests
         // A skin-coloured face off to the right and up of a 128 x 96 picture.
         static Texture2D OffCentre(Color32? colour = null) => Harness.Face(128, 96, 96, 64, 14, 14, colour);
 
-        static Texture2D Own => WebcamManager.Instance.GetFeed(-1).Display;
-
-        static int SkinPixels() => Own.GetPixels32().Count(c => c.Equals(Harness.Skin));
+        static int SkinPixels() => Harness.Own.GetPixels32().Count(c => c.Equals(Harness.Skin));
 
         [Fact]
         public void AutoFrameCentresTheFaceAndOffGoesBackAtOnce()
         {
             Harness.Start("[Face]\nAutoFrame = true\nAutoTightness = 0.5\n", ("a.png", OffCentre()));
             Scene.Frames(30);
-            Assert.Equal(Harness.Skin, Harness.Pixel(Own, 0.5f, 0.5f));
-            Assert.Equal(Harness.Background, Harness.Pixel(Own, 0.5f, 0.05f));
+            Assert.Equal(Harness.Skin, Harness.Pixel(Harness.Own, 0.5f, 0.5f));
+            Assert.Equal(Harness.Background, Harness.Pixel(Harness.Own, 0.5f, 0.05f));
 
             Plugin.AutoFrame.Value = false;
             Scene.Frames(1);
-            Assert.Equal(Harness.Background, Harness.Pixel(Own, 0.5f, 0.5f));
+            Assert.Equal(Harness.Background, Harness.Pixel(Harness.Own, 0.5f, 0.5f));
         }
 
         [Fact]
@@ -46,7 +44,7 @@ namespace WebcamMasks.Tests
             Plugin.CameraName.Value = "b.png";
             Scene.Frames(10);
             Assert.True(Harness.Logged("Webcam opened: b.png"));
-            Assert.Equal(green, Harness.Pixel(Own, 0.5f, 0.5f));
+            Assert.Equal(green, Harness.Pixel(Harness.Own, 0.5f, 0.5f));
         }
     }
 }

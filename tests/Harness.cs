@@ -51,6 +51,12 @@ namespace WebcamMasks.Tests
             return t;
         }
 
+        // The left half skin, the right half background.
+        internal static Texture2D Halves() => Face(64, 64, 0, 32, 32, 1000);
+
+        // The own picture, as the own robot's mask shows it.
+        internal static Texture2D Own => WebcamManager.Instance.GetFeed(-1).Display;
+
         internal static bool Logged(string text)
         {
             lock (ManualLogSource.Lines) return ManualLogSource.Lines.Any(l => l.Contains(text));

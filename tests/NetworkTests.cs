@@ -9,8 +9,6 @@ namespace WebcamMasks.Tests
 {
     public class NetworkTests
     {
-        static Texture2D Halves() => Harness.Face(64, 64, 0, 32, 32, 1000);
-
         static void Near(Color32 expected, Color32 actual)
         {
             Assert.InRange(actual.r, expected.r - 12, expected.r + 12);
@@ -21,7 +19,7 @@ namespace WebcamMasks.Tests
         [Fact]
         public void RoundTripGivesOtherRobotThePictureShapeAndPlacementUntilItGoesStale()
         {
-            Harness.Start(null, ("a.png", Halves()));
+            Harness.Start(null, ("a.png", Harness.Halves()));
             Plugin.Shape.Value = 1;
             Plugin.DisplaySize.Value = 1.5f;
             Plugin.HideHeadCosmetics.Value = false;
@@ -45,7 +43,7 @@ namespace WebcamMasks.Tests
         [Fact]
         public void SendsToOthersAtMostSendFpsASecondAndNothingWhenNotWearing()
         {
-            Harness.Start(null, ("a.png", Halves()));
+            Harness.Start(null, ("a.png", Harness.Halves()));
             Plugin.SendFps.Value = 5;
             for (int i = 0; i < 30; i++) Engine.Frame(Scene.Step);
             Assert.Equal(5, PhotonNetwork.Raised.Count);
@@ -60,10 +58,10 @@ namespace WebcamMasks.Tests
         [Fact]
         public void OtherEventCodesAndForeignPayloadsAreIgnored()
         {
-            Harness.Start(null, ("a.png", Halves()));
+            Harness.Start(null, ("a.png", Harness.Halves()));
             Plugin.Wearing.Value = false;
             Scene.Frames(2);
-            var picture = Halves().EncodeToJPG(60);
+            var picture = Harness.Halves().EncodeToJPG(60);
             PhotonNetwork.NetworkingClient.Deliver(new EventData { Code = 1, Sender = 3, CustomData = new object[] { picture, (byte)0, 1f, 0f, 0f, 0f, true } });
             PhotonNetwork.NetworkingClient.Deliver(new EventData { Code = 177, Sender = 3, CustomData = "hello" });
             PhotonNetwork.NetworkingClient.Deliver(new EventData { Code = 177, Sender = 3, CustomData = new object[] { picture, 0, 1f, 0f, 0f, 0f, true } });

@@ -7,8 +7,6 @@ namespace WebcamMasks.Tests
 {
     public class SetupWindowTests
     {
-        static Texture2D Halves() => Harness.Face(64, 64, 0, 32, 32, 1000);
-
         static void Open()
         {
             Input.Press(KeyCode.F8);
@@ -18,7 +16,7 @@ namespace WebcamMasks.Tests
         [Fact]
         public void SetupKeyOpensWindowReloadsOutsideEditAndDescribesEveryScreen()
         {
-            Harness.Start(null, ("a.png", Halves()));
+            Harness.Start(null, ("a.png", Harness.Halves()));
             Scene.Frames(2);
             Harness.EditOutside("Shape", "3");
             Open();
@@ -36,7 +34,7 @@ namespace WebcamMasks.Tests
         [Fact]
         public void ChangesTakeEffectAtOnceAndOnlySaveWritesThemNotClosing()
         {
-            Harness.Start(null, ("a.png", Halves()));
+            Harness.Start(null, ("a.png", Harness.Halves()));
             Scene.Frames(2);
             Open();
             var before = File.ReadAllText(Harness.ConfigPath);
@@ -44,7 +42,7 @@ namespace WebcamMasks.Tests
             GUI.Set("Size", 2f);
             Scene.Frames(2);
             Assert.Equal(2f, WebcamManager.Instance.GetFeed(-1).Placement.Size);
-            Assert.Equal(Harness.Skin, Harness.Pixel(WebcamManager.Instance.GetFeed(-1).Display, 0.7f, 0.5f));
+            Assert.Equal(Harness.Skin, Harness.Pixel(Harness.Own, 0.7f, 0.5f));
             Open();
             Assert.Equal(before, File.ReadAllText(Harness.ConfigPath));
 
@@ -59,7 +57,7 @@ namespace WebcamMasks.Tests
         [Fact]
         public void PickingAnotherDeviceSwitchesTheWebcam()
         {
-            Harness.Start(null, ("a.png", Halves()), ("b.png", Harness.Face(32, 32, 16, 16, 100, 100)));
+            Harness.Start(null, ("a.png", Harness.Halves()), ("b.png", Harness.Face(32, 32, 16, 16, 100, 100)));
             Scene.Frames(2);
             Open();
             Assert.Equal(new[] { "a.png", "b.png" }, GUI.Controls.Where(c => c.Kind == "button" && c.Text.EndsWith(".png")).Select(c => c.Text));
@@ -68,7 +66,7 @@ namespace WebcamMasks.Tests
 
             Assert.Equal("b.png", Plugin.CameraName.Value);
             Assert.True(Harness.Logged("Webcam opened: b.png"));
-            Assert.Equal(Harness.Skin, Harness.Pixel(WebcamManager.Instance.GetFeed(-1).Display, 0.7f, 0.5f));
+            Assert.Equal(Harness.Skin, Harness.Pixel(Harness.Own, 0.7f, 0.5f));
         }
     }
 }
