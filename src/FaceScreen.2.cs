@@ -572,9 +572,9 @@ namespace WebcamMasks
                         maxN = Mathf.Max(maxN, Vector3.Dot(pt, normal));
                     }
 
-                    // The box counts when its spans along right and up overlap ±ry/2 and ±rz/2
-                    // around q; its furthest corner along normal then raises block.
-                    if (hi0 > -ry * 0.5f && lo0 < ry * 0.5f && hi1 > -rz * 0.5f && lo1 < rz * 0.5f && maxN > block)
+                    // The box counts when its spans along right and up overlap ±ry and ±rz around
+                    // q; its furthest corner along normal then raises block.
+                    if (hi0 > -ry && lo0 < ry && hi1 > -rz && lo1 < rz && maxN > block)
                         block = maxN;
                     continue;
                 }

@@ -1123,7 +1123,7 @@ internal class FaceScreen : MonoBehaviour
 
             if (unreadable.Contains(mesh))
             {
-                // Bounds fallback: if the box overlaps the middle of the screen, use its front.
+                // Bounds fallback: if the box overlaps the screen, use its front.
                 float minR = float.MaxValue, maxR = float.MinValue, minU = float.MaxValue, maxU = float.MinValue, maxF = float.MinValue;
                 for (int i = 0; i < verts.Length; i++)
                 {
@@ -1134,9 +1134,7 @@ internal class FaceScreen : MonoBehaviour
                     minU = Mathf.Min(minU, dv); maxU = Mathf.Max(maxU, dv);
                     maxF = Mathf.Max(maxF, Vector3.Dot(lp, normal));
                 }
-                // Only a box that overlaps the middle half of the screen counts, because a bounds
-                // box overstates the mesh.
-                if (maxR > -halfU * 0.5f && minR < halfU * 0.5f && maxU > -halfV * 0.5f && minU < halfV * 0.5f && maxF > max)
+                if (maxR > -halfU && minR < halfU && maxU > -halfV && minU < halfV && maxF > max)
                     max = maxF;
             }
             else
