@@ -543,9 +543,6 @@ internal class FaceScreen : MonoBehaviour
         // Size is floored at 5% of baseSize, which also prevents division by zero below.
         var projSize = baseSize * Mathf.Max(0.05f, p.Size);
         var projCenter = center + right * (p.OffsetX * baseSize) + up * (p.OffsetY * baseSize);
-        var pr = right;
-        var pu = up;
-        var pn = normal;
 
         // Fit against the rest pose so the face position stays correct.
         bool stretched = headActive && lastStretch != 1f;
@@ -562,11 +559,11 @@ internal class FaceScreen : MonoBehaviour
             for (int i = 0; i < uv.Length; i++)
             {
                 var q = m.MultiplyPoint3x4(o.Pos[i]) - projCenter;
-                float u = 0.5f + Vector3.Dot(q, pr) / projSize;
-                float v = 0.5f + Vector3.Dot(q, pu) / projSize;
+                float u = 0.5f + Vector3.Dot(q, right) / projSize;
+                float v = 0.5f + Vector3.Dot(q, up) / projSize;
                 // Fade out surfaces turning away from the face direction and hide
                 // everything outside the projected feed.
-                float a = Mathf.Clamp01((Vector3.Dot(m.MultiplyVector(o.Nrm[i]).normalized, pn) - 0.1f) / 0.35f);
+                float a = Mathf.Clamp01((Vector3.Dot(m.MultiplyVector(o.Nrm[i]).normalized, normal) - 0.1f) / 0.35f);
                 // Beyond a 2% margin outside the feed, alpha is 0. Clamped UVs inside the margin
                 // repeat the edge pixels.
                 if (u < -0.02f || u > 1.02f || v < -0.02f || v > 1.02f) a = 0;
@@ -1267,7 +1264,7 @@ internal class FaceScreen : MonoBehaviour
 
         // The face direction comes from the avatar transform, snapped to the axes the
         // head is actually built on.
-        var facingT = ((Component)visuals).transform;
+        var facingT = visuals.transform;
         var n = Snap(anchor.InverseTransformDirection(facingT.forward));
         var u = anchor.InverseTransformDirection(facingT.up);
 
