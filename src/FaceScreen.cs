@@ -926,8 +926,8 @@ internal class FaceScreen : MonoBehaviour
             if (!lp.T) continue;
             // The offset is built in screenParent space, taken to world space, then brought into
             // each hat parent's local space.
-            var localUp = screenParent.TransformVector(hU * dUp);
-            lp.T.localPosition = lp.OrigPos + (lp.T.parent ? lp.T.parent.InverseTransformVector(localUp) : localUp);
+            var offset = screenParent.TransformVector(hU * dUp);
+            lp.T.localPosition = lp.OrigPos + (lp.T.parent ? lp.T.parent.InverseTransformVector(offset) : offset);
         }
 
         foreach (var p in parts)
@@ -940,8 +940,8 @@ internal class FaceScreen : MonoBehaviour
             // Anchor-point stretch: the part's own bottom edge stays put, only its top
             // end moves.
             float newPivot = p.PivotUp + (p.MinUp - p.PivotUp) * s;
-            var localUp = screenParent.TransformVector(hU * (p.MinUp - newPivot));
-            p.T.localPosition = p.OrigPos + (p.T.parent ? p.T.parent.InverseTransformVector(localUp) : localUp);
+            var offset = screenParent.TransformVector(hU * (p.MinUp - newPivot));
+            p.T.localPosition = p.OrigPos + (p.T.parent ? p.T.parent.InverseTransformVector(offset) : offset);
         }
     }
 
@@ -967,12 +967,12 @@ internal class FaceScreen : MonoBehaviour
     /// </summary>
     private void BuildHeadMesh(Placement p, float s)
     {
-        float up = hMaxUp - hMinUp;
-        float top = hMinUp + up * s;
+        float restHeight = hMaxUp - hMinUp;
+        float top = hMinUp + restHeight * s;
         // Radius is 4% beyond the head radius, plus Depth in units of the rest height.
-        float headR = hRadius * 1.04f + p.Depth * up;
+        float headR = hRadius * 1.04f + p.Depth * restHeight;
         float hh = (top - hMinUp) * 0.9f * Mathf.Max(0.1f, p.Size);
-        float hc = (hMinUp + top) * 0.5f + p.OffsetY * up * 0.5f;
+        float hc = (hMinUp + top) * 0.5f + p.OffsetY * restHeight * 0.5f;
 
         // The arc spans the screen height around the head, capped at 2.6 radians;
         // the UVs follow the arc so the feed keeps its proportions.
