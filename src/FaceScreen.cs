@@ -1083,20 +1083,20 @@ internal class FaceScreen : MonoBehaviour
     // Forward distance the screen needs to clear the head renderers inside its shape.
     private float ComputeClearance(Placement p)
     {
-        // Half the quad size. With baseSize 0.2 and Size 1 this is 0.1, so a pill gets halfU 0.076
+        // Half the quad size. With baseSize 0.2 and Size 1 this is 0.1, so an oval gets halfU 0.076
         // and halfV 0.0931.
         float projSize = baseSize * Mathf.Max(0.05f, p.Size) * 0.5f;
         float halfU, halfV;
         switch (p.Shape)
         {
-            case 0: // pill
+            case 0: // oval
                 halfU = 0.8f * projSize * 0.95f;
                 halfV = 0.98f * projSize * 0.95f;
                 break;
-            case 1: // card
+            case 1: // circle
                 halfU = halfV = 0.98f * projSize * 0.95f;
                 break;
-            default: // circle / square
+            default: // rounded square / square
                 halfU = halfV = projSize * 0.93f;
                 break;
         }
@@ -1141,7 +1141,7 @@ internal class FaceScreen : MonoBehaviour
                     var lp = toQuad.MultiplyPoint3x4(verts[i]);
                     var d0 = lp - center;
                     float du = Vector3.Dot(d0, right) / halfU, dv = Vector3.Dot(d0, up) / halfV;
-                    // Pill and card (shapes 0 and 1) use the inscribed ellipse. Other shapes use
+                    // Oval and circle (shapes 0 and 1) use the inscribed ellipse. Other shapes use
                     // the full rectangle.
                     bool inside = ellipse ? du * du + dv * dv < 1f : Mathf.Abs(du) < 1f && Mathf.Abs(dv) < 1f;
                     if (!inside) continue;
