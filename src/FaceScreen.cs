@@ -10,8 +10,6 @@
  */
 using System;
 using System.Collections.Generic;
-using Photon.Pun;
-using Photon.Realtime;
 using UnityEngine;
 
 namespace WebcamMasks;

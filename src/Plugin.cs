@@ -7,11 +7,9 @@
  * Instance, so they only work after Awake has run.
  */
 using System;
-using System.Runtime.InteropServices;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using Photon.Pun;
 using UnityEngine;
 
 namespace WebcamMasks

@@ -4,7 +4,6 @@
  * frame, which decides whether the feed is fresh.
  */
 using System.Collections.Generic;
-using BepInEx;
 using BepInEx.Configuration;
 using ExitGames.Client.Photon;
 using Photon.Pun;
